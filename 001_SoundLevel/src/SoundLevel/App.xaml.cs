@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace SoundLevel
+{
+    /// <summary>
+    /// The application: starts MainWindow and holds the language dictionaries.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
