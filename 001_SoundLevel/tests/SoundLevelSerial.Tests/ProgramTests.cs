@@ -42,8 +42,11 @@ namespace SoundLevelSerial.Tests
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "SoundLevel.sln")))
                 root = Path.GetDirectoryName(root);
-            ProcessStartInfo start = new ProcessStartInfo("script", "-qfc \"dotnet run --no-build --project "
-                + Path.Combine(root, "001_SoundLevel/src/SoundLevelSerial") + "\" /dev/null");
+            // With /sys/class hidden, .NET lists the serial devices in /dev, so the program finds a
+            // port whether or not the machine lists one (needs root).
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qfc \"unshare -m sh -c 'mount -t tmpfs none /sys/class"
+                + " && exec dotnet run --no-build --project " + Path.Combine(root, "001_SoundLevel/src/SoundLevelSerial")
+                + "'\" /dev/null");
             start.WorkingDirectory = folder;
             start.Environment["PLAYBACK_WAV"] = "tone.wav";
             start.RedirectStandardInput = true;
