@@ -356,7 +356,7 @@ namespace SoundLevel
                 {
                     Mode = _Mode.Init;
                     IsStart = true;
-                    Button_Start(IsStart);
+                    Dispatcher.BeginInvoke(new System.Action(() => Button_Start(IsStart)));
 
                     TimerSend.Stop();
                 }
@@ -524,7 +524,9 @@ namespace SoundLevel
                         }
                         break;
                     default:
-                        RecieveBuffer.AddRange(args.data);
+                        // Task_Completed reads and clears the list on the UI thread.
+                        lock (RecieveBuffer)
+                            RecieveBuffer.AddRange(args.data);
 
                         // Every other mode waits for a full 9-byte reply. Task_Completed then
                         // reads Mode to decide what the reply means.
@@ -775,8 +777,15 @@ namespace SoundLevel
                             DownloadProgress.Content = "      " + this.FindResource("string37") 
                                 + " " + Data_Device1.Count.ToString();
                         }
-                        catch (Exception)
-                        { return; }
+                        catch (Exception ex)
+                        {
+                            // A short or unreadable header ends the import with its error shown.
+                            Mode = _Mode.Init;
+                            RecieveBuffer.Clear();
+                            StartImport.IsEnabled = true;
+                            MessageBox.Show(ex.Message);
+                            return;
+                        }
 
                     }
                     break;
@@ -807,9 +816,12 @@ namespace SoundLevel
                     try
                     {
                         // A reading is exactly 9 bytes. Anything after them is discarded.
-                        buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
+                        lock (RecieveBuffer)
+                        {
+                            buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
 
-                        RecieveBuffer.Clear();
+                            RecieveBuffer.Clear();
+                        }
 
                         meaData = Analyse.AnalysisReadPoint(buffer);
 
@@ -943,9 +955,12 @@ namespace SoundLevel
                     Mode = _Mode.Init;
                     try
                     {
-                        buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
+                        lock (RecieveBuffer)
+                        {
+                            buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
 
-                        RecieveBuffer.Clear();
+                            RecieveBuffer.Clear();
+                        }
 
                         meaData = Analyse.AnalysisReadPoint(buffer);
 
@@ -1009,9 +1024,12 @@ namespace SoundLevel
                 case _Mode.Single:
                     try
                     {
-                        buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
+                        lock (RecieveBuffer)
+                        {
+                            buffer = RecieveBuffer.GetRange(0, 9).ToArray<byte>();
 
-                        RecieveBuffer.Clear();
+                            RecieveBuffer.Clear();
+                        }
 
                         meaData = Analyse.AnalysisReadPoint(buffer);
 
@@ -2314,6 +2332,9 @@ namespace SoundLevel
                             Properties.Settings.Default.Language = "zh-cn";
                             break;
                         case (ushort)0x7C04://繁体中文
+                        case (ushort)0x0404://Traditional Chinese (Taiwan)
+                        case (ushort)0x0C04://Traditional Chinese (Hong Kong)
+                        case (ushort)0x1404://Traditional Chinese (Macao)
                             Properties.Settings.Default.Language = "zh-cht";
                             break;
                         case (ushort)0x0411://日文(日本)

@@ -81,7 +81,7 @@ namespace soundLevel
             {
                 Console.WriteLine("No Ports available, press any key to exit.");
                 Console.ReadLine();
-                return;
+                Environment.Exit(1);
             }
      
 
@@ -108,11 +108,13 @@ namespace soundLevel
             Console.WriteLine("Write delay in miliseconds, Recomended is between 5-25, A greater number increases smoothing but less sound gets sampled.");
             try
             {
-                // Only FormatException is caught; a value outside the short range throws
-                // OverflowException instead.
+                // A value that is no number, or outside 0 to 32767, is asked for again; Thread.Sleep
+                // refuses a negative delay other than -1, which waits for ever.
                 delay = Convert.ToInt16(Console.ReadLine());
+                if (delay < 0)
+                    throw new OverflowException();
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 Console.Clear();
                 Console.WriteLine("Invalid, Must be a number");

@@ -39,19 +39,9 @@ namespace SoundLevelSerial.Tests
             File.CreateSymbolicLink(Path.Combine(folder, "COM1"), Marshal.PtrToStringAnsi(ptsname(master)));
             FileStream device = new FileStream(new SafeFileHandle(new IntPtr(master), true), FileAccess.ReadWrite, 1);
 
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "SoundLevel.sln")))
-                root = Path.GetDirectoryName(root);
             // With /sys/class hidden, .NET lists the serial devices in /dev, so the program finds a
-            // port whether or not the machine lists one (needs root).
-            ProcessStartInfo start = new ProcessStartInfo("script", "-qfc \"unshare -m sh -c 'mount -t tmpfs none /sys/class"
-                + " && exec dotnet run --no-build --project " + Path.Combine(root, "001_SoundLevel/src/SoundLevelSerial")
-                + "'\" /dev/null");
-            start.WorkingDirectory = folder;
-            start.Environment["PLAYBACK_WAV"] = "tone.wav";
-            start.RedirectStandardInput = true;
-            start.RedirectStandardOutput = true;
-            Process program = Process.Start(start);
+            // port whether or not the machine lists one.
+            Process program = Start(folder, "/sys/class");
 
             StringBuilder console = new StringBuilder();
             StringBuilder frames = new StringBuilder();
@@ -100,6 +90,58 @@ namespace SoundLevelSerial.Tests
                 device.Dispose();
                 Directory.Delete(folder, true);
             }
+        }
+
+        /// <summary>
+        /// With no port listed, the program exits at the key press and asks for no delay.
+        /// </summary>
+        [Fact]
+        public void ExitsWhenNoPortIsListed()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            // An empty /sys/class/tty lists no port.
+            Process program = Start(folder, "/sys/class/tty");
+            StringBuilder console = new StringBuilder();
+            new Thread(() => Collect(program.StandardOutput.BaseStream, console)) { IsBackground = true }.Start();
+            try
+            {
+                string text = "";
+                Stopwatch clock = Stopwatch.StartNew();
+                while (!text.Contains("press any key") && clock.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Thread.Sleep(50);
+                    lock (console)
+                        text = console.ToString();
+                }
+                Send(program, "\n");
+                Assert.True(program.WaitForExit(30000));
+                lock (console)
+                    Assert.DoesNotContain("Write delay", console.ToString());
+            }
+            finally
+            {
+                program.Kill(true);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// Starts the program in a terminal made by script, with an empty folder mounted over the
+        /// given part of /sys (needs root).
+        /// </summary>
+        private static Process Start(string folder, string hidden)
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "SoundLevel.sln")))
+                root = Path.GetDirectoryName(root);
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qfc \"unshare -m sh -c 'mount -t tmpfs none " + hidden
+                + " && exec dotnet run --no-build --project " + Path.Combine(root, "001_SoundLevel/src/SoundLevelSerial")
+                + "'\" /dev/null");
+            start.WorkingDirectory = folder;
+            start.Environment["PLAYBACK_WAV"] = "tone.wav";
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            return Process.Start(start);
         }
 
         private static int Count(string text, string part)
