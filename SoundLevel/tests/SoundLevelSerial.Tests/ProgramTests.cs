@@ -135,7 +135,7 @@ namespace SoundLevelSerial.Tests
             while (!File.Exists(Path.Combine(root, "SoundLevel.sln")))
                 root = Path.GetDirectoryName(root);
             ProcessStartInfo start = new ProcessStartInfo("script", "-qfc \"unshare -m sh -c 'mount -t tmpfs none " + hidden
-                + " && exec dotnet run --no-build --project " + Path.Combine(root, "001_SoundLevel/src/SoundLevelSerial")
+                + " && exec dotnet run --no-build --project " + Path.Combine(root, "SoundLevel/src/SoundLevelSerial")
                 + "'\" /dev/null");
             start.WorkingDirectory = folder;
             start.Environment["PLAYBACK_WAV"] = "tone.wav";
