@@ -206,40 +206,40 @@ namespace SoundLevelProtocol
                  // Each time and date byte is two BCD digits: the high nibble is tens and the low
                  // nibble is units, so 0x45 gives 45. The multiply by ten stays under 256 only
                  // while the high nibble is 9 or less.
-                 byte tempTime1 = (byte)(buffer[2] >> 4);
-                 int tempTime2 = buffer[2] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
-                 temp.Time = ":" + (tempTime1 + tempTime2).ToString();
+                 byte tens = (byte)(buffer[2] >> 4);
+                 int units = buffer[2] % 0x10;
+                 tens = (byte)(tens * 10);
+                 temp.Time = ":" + (tens + units).ToString();
 
-                 tempTime1 = (byte)(buffer[3] >> 4);
-                 tempTime2 = buffer[3] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
+                 tens = (byte)(buffer[3] >> 4);
+                 units = buffer[3] % 0x10;
+                 tens = (byte)(tens * 10);
                  // The fields arrive in reverse order, so each new one is inserted at the front.
                  // buffer[4], buffer[3], buffer[2] read 0x13, 0x05, 0x09 and give "13:5:9"; values
                  // are not zero-padded.
-                 temp.Time = temp.Time.Insert(0,":" + (tempTime1 + tempTime2).ToString());
+                 temp.Time = temp.Time.Insert(0,":" + (tens + units).ToString());
 
-                 tempTime1 = (byte)(buffer[4] >> 4);
-                 tempTime2 = buffer[4] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
-                 temp.Time = temp.Time.Insert(0,(tempTime1 + tempTime2).ToString());
+                 tens = (byte)(buffer[4] >> 4);
+                 units = buffer[4] % 0x10;
+                 tens = (byte)(tens * 10);
+                 temp.Time = temp.Time.Insert(0,(tens + units).ToString());
 
-                 tempTime1 = (byte)(buffer[5] >> 4);
-                 tempTime2 = buffer[5] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
-                 temp.Date = "-" + (tempTime1 + tempTime2).ToString();
+                 tens = (byte)(buffer[5] >> 4);
+                 units = buffer[5] % 0x10;
+                 tens = (byte)(tens * 10);
+                 temp.Date = "-" + (tens + units).ToString();
 
-                 tempTime1 = (byte)(buffer[6] >> 4);
-                 tempTime2 = buffer[6] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
-                 temp.Date = temp.Date.Insert(0, "-" + (tempTime1 + tempTime2).ToString());
+                 tens = (byte)(buffer[6] >> 4);
+                 units = buffer[6] % 0x10;
+                 tens = (byte)(tens * 10);
+                 temp.Date = temp.Date.Insert(0, "-" + (tens + units).ToString());
 
-                 tempTime1 = (byte)(buffer[7] >> 4);
-                 tempTime2 = buffer[7] % 0x10;
-                 tempTime1 = (byte)(tempTime1 * 10);
+                 tens = (byte)(buffer[7] >> 4);
+                 units = buffer[7] % 0x10;
+                 tens = (byte)(tens * 10);
                  // The year byte holds only two digits, so 2000 is added; 0x24 gives 2024, and the
                  // date reads year-buffer[6]-buffer[5].
-                 temp.Date = temp.Date.Insert(0, (2000 + tempTime1 + tempTime2).ToString());
+                 temp.Date = temp.Date.Insert(0, (2000 + tens + units).ToString());
              }
 
              return temp;

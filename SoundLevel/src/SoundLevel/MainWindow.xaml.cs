@@ -619,7 +619,7 @@ namespace SoundLevel
 
                             DateTime time_start = Convert.ToDateTime(meaData.Date + " " + meaData.Time);
 
-                            string str = meaData.Weighting;
+                            string weighting = meaData.Weighting;
 
                             RecieveBuffer.RemoveRange(0, 8);
 
@@ -660,7 +660,7 @@ namespace SoundLevel
 
                                             time_start = Convert.ToDateTime(meaData.Date + " " + meaData.Time);
 
-                                            str = meaData.Weighting;
+                                            weighting = meaData.Weighting;
 
                                             RecieveBuffer.RemoveRange(0, 8);
 
@@ -696,7 +696,7 @@ namespace SoundLevel
                                     x <<= 4;
                                     meaData.MeaValue = (float)((x + (buffer[1] >> 4)) / 20d);
                                     meaData.NO = (ushort)(Data_Device1.Count + 1);
-                                    meaData.Weighting = str;
+                                    meaData.Weighting = weighting;
                                     meaData.Time = time_start.ToLongTimeString();
                                     meaData.Date = time_start.ToShortDateString();
 
@@ -735,7 +735,7 @@ namespace SoundLevel
                                     x <<= 8;
                                     meaData.MeaValue = (float)((x + buffer[2]) / 20d);
                                     meaData.NO = (ushort)(Data_Device1.Count + 1);
-                                    meaData.Weighting = str;
+                                    meaData.Weighting = weighting;
                                     meaData.Time = time_start.ToLongTimeString();
                                     meaData.Date = time_start.ToShortDateString();
 
@@ -1641,7 +1641,7 @@ namespace SoundLevel
             {
                 tabControl.Items.RemoveAt(tabControl.SelectedIndex);
 
-                bool[] style = { false, false, false };
+                bool[] closed = { false, false, false };
 
                 string str = "";
                 // Tab kinds are identified by comparing header text with the current language
@@ -1652,15 +1652,15 @@ namespace SoundLevel
                     str = tabItem.Header.ToString();
                     if (str == this.FindResource("tab0") as string)
                     {
-                        style[0] = false;                        
+                        closed[0] = false;                        
 
                         break;
                     }
 
-                    style[0] = true;
+                    closed[0] = true;
                 }
                 // Closing the live tab stops the run and clears its data.
-                if (style[0] == true)
+                if (closed[0] == true)
                 {
                     dataSeries0.DataPoints.Clear();
                     Data_Device0.Clear();
@@ -1675,15 +1675,15 @@ namespace SoundLevel
                     str = tabItem.Header.ToString();
                     if (str == this.FindResource("tab1") as string)
                     {
-                        style[1] = false;                        
+                        closed[1] = false;                        
 
                         break;
                     }
 
-                    style[1] = true;
+                    closed[1] = true;
                 }
                 // Closing a tab clears its table and chart, so reopening starts empty.
-                if (style[1] == true)
+                if (closed[1] == true)
                 {
                     dataSeries1.DataPoints.Clear();
                     Data_Device1.Clear();
@@ -1694,14 +1694,14 @@ namespace SoundLevel
                     str = tabItem.Header.ToString();
                     if (str == this.FindResource("tab2") as string)
                     {
-                        style[2] = false;                       
+                        closed[2] = false;                       
 
                         break;
                     }
 
-                    style[2] = true;
+                    closed[2] = true;
                 }
-                if (style[2] == true)
+                if (closed[2] == true)
                 {
                     dataSeries2.DataPoints.Clear();
                     Data_Device2.Clear();
