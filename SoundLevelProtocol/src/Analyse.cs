@@ -178,7 +178,7 @@ namespace SoundLevelProtocol
          /// <summary>
          /// ตัวย่อ ข้อมูล
          /// </summary>
-         public static Analyse._Member AnalysisReadHistoryHeader(byte[] buffer)
+         public static _Member AnalysisReadHistoryHeader(byte[] buffer)
          {
              _Member temp = new _Member();
 

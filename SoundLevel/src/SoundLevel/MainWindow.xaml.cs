@@ -381,8 +381,7 @@ namespace SoundLevel
        
         void Usb_OnSpecifiedDeviceArrived(object sender, EventArgs e)
         {
-            string str = this.FindResource("string14") as string;
-            State.Content = str;
+            State.Content = this.FindResource("string14") as string;
             // A non-empty State_Info is what Start and Import treat as connected. X4 prints each
             // ID as four upper-case hex digits.
             State_Info.Content = string.Format("VID={0:X4} PID={1:X4}", usb.VendorId, usb.ProductId);
@@ -465,7 +464,7 @@ namespace SoundLevel
                             // 0xff. Otherwise it is stored and the next packet is requested.
                             for (int i = 0; i < buffer.Count; i++)
                             {
-                                if ((int)buffer[i] == 0xff)         //接收完成
+                                if (buffer[i] == 0xff)         //接收完成
                                 {
                                     buffer.RemoveAt(0);
                                     RecieveBuffer.AddRange(buffer);
@@ -2253,7 +2252,7 @@ namespace SoundLevel
             if (SetPage.Range.SelectedIndex >= 0)
                 meaData.Range = (byte)(SetPage.Range.SelectedIndex);
             else
-                meaData.Range = (byte)(0);
+                meaData.Range = 0;
 
             // When Max is unchecked, meaData.Max is left unset.
             if (SetPage.MaxCheck.IsChecked == true) meaData.Max = "MAX";
@@ -2328,16 +2327,16 @@ namespace SoundLevel
                 {
                     switch (UserDefaultUILanguage)
                     {
-                        case (ushort)0x0804://简体中文(中国)
+                        case 0x0804://简体中文(中国)
                             Properties.Settings.Default.Language = "zh-cn";
                             break;
-                        case (ushort)0x7C04://繁体中文
-                        case (ushort)0x0404://Traditional Chinese (Taiwan)
-                        case (ushort)0x0C04://Traditional Chinese (Hong Kong)
-                        case (ushort)0x1404://Traditional Chinese (Macao)
+                        case 0x7C04://繁体中文
+                        case 0x0404://Traditional Chinese (Taiwan)
+                        case 0x0C04://Traditional Chinese (Hong Kong)
+                        case 0x1404://Traditional Chinese (Macao)
                             Properties.Settings.Default.Language = "zh-cht";
                             break;
-                        case (ushort)0x0411://日文(日本)
+                        case 0x0411://日文(日本)
                             Properties.Settings.Default.Language = "ja-jp";
                             break;
                         default:

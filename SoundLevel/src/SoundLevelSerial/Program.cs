@@ -43,8 +43,7 @@ namespace soundLevel
                 // Frame is "left:right." with ':' between the channels and '.' ending each
                 // reading, e.g. peaks 0.42 and 0.07 give "42:7.".
                 string vol = leftPeakValue + ":" + rightPeakValue + ".";
-                char[] charArray = vol.ToCharArray();
-                port.Write(new string(charArray));
+                port.Write(vol);
 
 
 
@@ -63,8 +62,7 @@ namespace soundLevel
             vol *= 100.0f;
             // Convert.ToInt16 rounds to the nearest even value on .5, so 0.425 scaled to 42.5
             // becomes 42; peaks of 0.0 to 1.0 map to 0 to 100.
-            short ret = Convert.ToInt16(vol);
-            return ret;
+            return Convert.ToInt16(vol);
         }
         void GetPortName()
         {
